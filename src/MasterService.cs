@@ -195,11 +195,11 @@ namespace Zalrivex.Skyline.Converter.MasterService
 
 					string filename = file.Name;
 					int filelength = (int) file.Length;
-					// A name without a dot makes LastIndexOf return -1 and Substring throw; the
-					// inner catch logs it and moves to the next file.
-					var exten = filename.Substring(filename.LastIndexOf("."));
 				    try
 					{
+						// A name without a dot makes LastIndexOf return -1 and Substring throw; the
+						// inner catch logs it and moves to the next file.
+						var exten = filename.Substring(filename.LastIndexOf("."));
 						// The file name without its extension must be a GUID, which becomes the
 						// job key; other names throw and are logged.
 						var fileGuid = new Guid(filename.Substring(0, filename.LastIndexOf(".")));

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using LinqToDB;
+using MySqlConnector;
+
+namespace Zalrivex.Skyline.Converter.Common
+{
+	/// <summary>
+	/// The queries and updates that the scheduler makes on the SkylineConverter database.
+	/// </summary>
+	public static class DatabaseHelper
+	{
+		public static bool IsServerConnected(string connectionString, ref string message)
+		{
+			try
+			{
+				using (var connection = new MySqlConnection(connectionString))
+				{
+					connection.Open();
+				}
+				message = String.Empty;
+				return true;
+			}
+			catch (Exception ex)
+			{
+				message = ex.Message;
+				return false;
+			}
+		}
+
+		public static bool ClearPdfConvertersStartTime(EntitiesModel dbContext, ref string result)
+		{
+			try
+			{
+				dbContext.PdfConverters.Set(c => c.StartTime, (DateTime?) null).Update();
+				return true;
+			}
+			catch (Exception ex)
+			{
+				result = ex.Message;
+				return false;
+			}
+		}
+
+		public static bool ClearJobsTable(EntitiesModel dbContext, ref string result)
+		{
+			try
+			{
+				dbContext.Jobs.Delete();
+				return true;
+			}
+			catch (Exception ex)
+			{
+				result = ex.Message;
+				return false;
+			}
+		}
+
+		public static List<SkylineWebsite> GetSkylineInstances(EntitiesModel dbContext)
+		{
+			return dbContext.SkylineWebsites.ToList();
+		}
+
+		public static PdfConverter GetFreeConverter(EntitiesModel dbContext)
+		{
+			var readyId = StatusId(dbContext, "Ready");
+			return dbContext.PdfConverters.FirstOrDefault(c => c.Online && c.StatusId == readyId);
+		}
+
+		public static bool IsJobAssigned(EntitiesModel dbContext, Guid fileGuid)
+		{
+			return dbContext.Jobs.Any(j => j.Guid == fileGuid);
+		}
+
+		public static bool ConverterHasJob(int pdfConverterId, EntitiesModel dbContext)
+		{
+			return dbContext.Jobs.Any(j => j.PdfConverterId == pdfConverterId);
+		}
+
+		/// <summary>
+		/// Writes the changes to a stored row, or the object as a new row when none matches its key.
+		/// </summary>
+		public static void SaveObjectToDb<T>(EntitiesModel dbContext, T entity)
+		{
+			if (dbContext.Update(entity) == 0)
+			{
+				dbContext.Insert(entity);
+			}
+		}
+
+		public static void SetNodeToBusy(EntitiesModel dbContext, PdfConverter node)
+		{
+			node.StatusId = StatusId(dbContext, "Busy");
+			node.StartTime = DateTime.Now;
+			dbContext.Update(node);
+		}
+
+		public static List<PdfConverter> GetCompletedConverters(EntitiesModel dbContext)
+		{
+			var completedId = StatusId(dbContext, "Completed");
+			return dbContext.PdfConverters.Where(c => c.StatusId == completedId).ToList();
+		}
+
+		public static List<Job> GetStalledJobs(EntitiesModel dbContext, int seconds)
+		{
+			var startedBefore = DateTime.Now.AddSeconds(-seconds);
+			return dbContext.Jobs.LoadWith(j => j.PdfConverter).Where(j => j.PdfConverter.StartTime < startedBefore).ToList();
+		}
+
+		public static void SetConverterOffline(EntitiesModel dbContext, int pdfConverterId)
+		{
+			dbContext.PdfConverters.Where(c => c.PdfConverterId == pdfConverterId).Set(c => c.Online, false).Update();
+		}
+
+		public static void RemoveJob(EntitiesModel dbContext, int jobId)
+		{
+			dbContext.Jobs.Where(j => j.JobId == jobId).Delete();
+		}
+
+		public static PdfConverterAvailability IsAnyPdfConverterAvailable(EntitiesModel dbContext)
+		{
+			var converters = dbContext.PdfConverters.ToList();
+			var offline = converters.Where(c => !c.Online).ToList();
+			return new PdfConverterAvailability
+			{
+				Count = converters.Count,
+				AllOffline = offline.Count == converters.Count,
+				ErrorMessage = String.Join(Environment.NewLine, offline.Select(c => "The PDF Converter on PC " + c.Name + " is offline."))
+			};
+		}
+
+		private static int StatusId(EntitiesModel dbContext, string name)
+		{
+			return dbContext.Status.Where(s => s.Name == name).Select(s => s.StatusId).FirstOrDefault();
+		}
+	}
+
+	public class PdfConverterAvailability
+	{
+		public int Count { get; set; }
+		public bool AllOffline { get; set; }
+		public string ErrorMessage { get; set; }
+	}
+}
