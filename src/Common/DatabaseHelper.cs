@@ -13,48 +13,23 @@ namespace Zalrivex.Skyline.Converter.Common
 	{
 		public static bool IsServerConnected(string connectionString, ref string message)
 		{
-			try
+			return TryRun(() =>
 			{
 				using (var connection = new MySqlConnection(connectionString))
 				{
 					connection.Open();
 				}
-				message = String.Empty;
-				return true;
-			}
-			catch (Exception ex)
-			{
-				message = ex.Message;
-				return false;
-			}
+			}, ref message);
 		}
 
 		public static bool ClearPdfConvertersStartTime(EntitiesModel dbContext, ref string result)
 		{
-			try
-			{
-				dbContext.PdfConverters.Set(c => c.StartTime, (DateTime?) null).Update();
-				return true;
-			}
-			catch (Exception ex)
-			{
-				result = ex.Message;
-				return false;
-			}
+			return TryRun(() => dbContext.PdfConverters.Set(c => c.StartTime, (DateTime?) null).Update(), ref result);
 		}
 
 		public static bool ClearJobsTable(EntitiesModel dbContext, ref string result)
 		{
-			try
-			{
-				dbContext.Jobs.Delete();
-				return true;
-			}
-			catch (Exception ex)
-			{
-				result = ex.Message;
-				return false;
-			}
+			return TryRun(() => dbContext.Jobs.Delete(), ref result);
 		}
 
 		public static List<SkylineWebsite> GetSkylineInstances(EntitiesModel dbContext)
@@ -128,6 +103,24 @@ namespace Zalrivex.Skyline.Converter.Common
 				AllOffline = offline.Count == converters.Count,
 				ErrorMessage = String.Join(Environment.NewLine, offline.Select(c => "The PDF Converter on PC " + c.Name + " is offline."))
 			};
+		}
+
+		/// <summary>
+		/// True with an empty message when the action runs, false with the error's text when it throws.
+		/// </summary>
+		private static bool TryRun(Action action, ref string message)
+		{
+			try
+			{
+				action();
+				message = String.Empty;
+				return true;
+			}
+			catch (Exception ex)
+			{
+				message = ex.Message;
+				return false;
+			}
 		}
 
 		private static int StatusId(EntitiesModel dbContext, string name)
