@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")"
 export DEBIAN_FRONTEND=noninteractive
-if ! command -v mono-service >/dev/null || ! command -v mariadbd >/dev/null; then
+if [ ! -x /usr/bin/mono-service ] || [ ! -x /usr/sbin/mariadbd ]; then
 	apt-get update -qq
 	apt-get install -y -qq mono-complete mono-4.0-service mariadb-server >/dev/null
 fi

@@ -55,6 +55,7 @@ namespace Zalrivex.Skyline.Converter.Common
 
 		/// <summary>
 		/// Writes the changes to a stored row, or the object as a new row when none matches its key.
+		/// MySqlConnector counts matched rows, so a stored row that is unchanged is not inserted again.
 		/// </summary>
 		public static void SaveObjectToDb<T>(EntitiesModel dbContext, T entity)
 		{
