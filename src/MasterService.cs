@@ -31,6 +31,7 @@ namespace Zalrivex.Skyline.Converter.MasterService
 		private static string _connectionString;
 		BackgroundWorker bw = new BackgroundWorker();
 		private static bool _noAvailablePdfConverterMessageSent;
+		private static bool _noPdfConverterConfiguredMessageSent;
 		private static int websiteCount;
         private EntitiesModel dbContext = new EntitiesModel();
 		private IContainer components;
@@ -151,18 +152,24 @@ namespace Zalrivex.Skyline.Converter.MasterService
 			// Elapsed event; the 2000 ms interval counts from when the scan ends.
 			_timer1.Stop();
 
-			CheckPdfConverters();
-
-			_skylineWebsites = DatabaseHelper.GetSkylineInstances(dbContext);
-			// Stored for CheckUploadFolder, which uses it to decide whether to hand only one file
-			// per site per tick.
-			websiteCount = _skylineWebsites.Count();
-			foreach (var instance in _skylineWebsites)
+			try
 			{
-				CheckUploadFolder(instance);
-			}
+				CheckPdfConverters();
 
-			_timer1.Start();
+				_skylineWebsites = DatabaseHelper.GetSkylineInstances(dbContext);
+				// Stored for CheckUploadFolder, which uses it to decide whether to hand only one file
+				// per site per tick.
+				websiteCount = _skylineWebsites.Count();
+				foreach (var instance in _skylineWebsites)
+				{
+					CheckUploadFolder(instance);
+				}
+			}
+			finally
+			{
+				// A tick that throws still starts the timer again, so polling goes on.
+				_timer1.Start();
+			}
 		}
 
 		private void CheckUploadFolder(SkylineWebsite instance)
@@ -295,11 +302,11 @@ namespace Zalrivex.Skyline.Converter.MasterService
 
 			if (availablePdfConverters.Count == 0)
 			{
-				// The flag allows one alert per outage instead of one every tick; it is reset only
+				// The flags allow one alert per outage instead of one every tick; they are reset only
 				// once some converter is back online.
-				if (!_noAvailablePdfConverterMessageSent)
+				if (!_noPdfConverterConfiguredMessageSent)
 				{
-					_noAvailablePdfConverterMessageSent = true;
+					_noPdfConverterConfiguredMessageSent = true;
 					SendEmail("No Skyline PDF Converters configured", "The Skyline PDF Scheduler was started on " + serverName + 
 						" but no PDF Converters have been configured in the database SkylineConverter in " + _instance);
 					ErrorLog("The Skyline PDF Scheduler was started on " + serverName +
@@ -310,6 +317,7 @@ namespace Zalrivex.Skyline.Converter.MasterService
 			if (availablePdfConverters.AllOffline == false)
             {
                 _noAvailablePdfConverterMessageSent = false;
+                _noPdfConverterConfiguredMessageSent = false;
                 return;
             }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using LinqToDB;
+using LinqToDB.Data;
 using netDumbster.smtp;
 using Xunit;
 using Zalrivex.Skyline.Converter.Common;
@@ -105,6 +106,20 @@ namespace Zalrivex.Skyline.Converter.MasterService.Tests
 			_db.Jobs.Delete();
 			_db.PdfConverters.Set(c => c.StatusId, StatusId("Completed")).Update();
 			WaitFor(() => _db.Jobs.Any(j => j.Filename == second));
+		}
+
+		[Fact]
+		public void PollingGoesOnAfterATickFails()
+		{
+			AddConverter("Ready", true, null);
+			var folder = AddSite();
+			Start();
+			WaitFor(() => Log.Contains("PDF Scheduler started"));
+			_db.Execute("RENAME TABLE SkylineInstances TO SkylineInstancesAway");
+			Thread.Sleep(4500);
+			_db.Execute("RENAME TABLE SkylineInstancesAway TO SkylineInstances");
+			AddFile(folder, Guid.NewGuid() + ".pdf", 1);
+			WaitFor(() => _db.Jobs.Any());
 		}
 
 		[Fact]
