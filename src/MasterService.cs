@@ -19,7 +19,7 @@ namespace Zalrivex.Skyline.Converter.MasterService
 		private readonly Timer _timer1 = new Timer();
 		private List<SkylineWebsite> _skylineWebsites;
 
-		private int _nodeTimout;
+		private int _nodeTimeout;
 		private static string _smtpAddress;
 		private static string _smtpUsername;
 		private static string _smtpPassword;
@@ -54,7 +54,7 @@ namespace Zalrivex.Skyline.Converter.MasterService
 			_password = ConfigHelper.GetString("SQLpassword");
 
 			_emailTo = GetEmailList();
-            _nodeTimout = Properties.Settings.Default.NodeTimeOut;
+            _nodeTimeout = Properties.Settings.Default.NodeTimeOut;
 
 			_timer1.Elapsed += Timer1Elapsed;
 			_timer1.Interval = 2000;
@@ -274,9 +274,9 @@ namespace Zalrivex.Skyline.Converter.MasterService
 				DatabaseHelper.SaveObjectToDb(dbContext, converter);
 			}
 
-			// A job counts as stalled after _nodeTimout seconds; the default setting of 420
+			// A job counts as stalled after _nodeTimeout seconds; the default setting of 420
 			// matches the "7 minutes" in the email text.
-			var stalledJobs = DatabaseHelper.GetStalledJobs(dbContext, _nodeTimout);
+			var stalledJobs = DatabaseHelper.GetStalledJobs(dbContext, _nodeTimeout);
 			if (stalledJobs != null)
 			{
 				foreach (var job in stalledJobs)
