@@ -59,7 +59,7 @@ namespace Zalrivex.Skyline.Converter.MasterService
 			_timer1.Elapsed += Timer1Elapsed;
 			_timer1.Interval = 2000;
 
-			bw.DoWork += bw_ConnnectToSql;
+			bw.DoWork += bw_ConnectToSql;
 			bw.RunWorkerCompleted += bw_ConnectToSQLCompleted;
 
 			_connectionString = "data source=" + _instance + ";initial catalog=SkylineConverter;" +
@@ -67,7 +67,7 @@ namespace Zalrivex.Skyline.Converter.MasterService
 			bw.RunWorkerAsync(_connectionString);
 		}
 
-		private void bw_ConnnectToSql(object sender, DoWorkEventArgs e)
+		private void bw_ConnectToSql(object sender, DoWorkEventArgs e)
 		{
 			string connectionMessage = "timeout";
 			int waitCount = 0;
